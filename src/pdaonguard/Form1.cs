@@ -229,7 +229,7 @@ namespace PDAOnGuard
 			this.btnPDAService.Anchor = ((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) | System.Windows.Forms.AnchorStyles.Right);
 			this.btnPDAService.Location = new System.Drawing.Point(3, 59);
 			this.btnPDAService.Name = "btnPDAService";
-			this.btnPDAService.Size = new System.Drawing.Size(234, 20);
+			this.btnPDAService.Size = new System.Drawing.Size(234, 22);
 			this.btnPDAService.TabIndex = 0;
 			this.btnPDAService.Text = "Enable PDA Service";
 			this.btnPDAService.Click += new System.EventHandler(this.btnPDAService_Click);
@@ -239,7 +239,7 @@ namespace PDAOnGuard
 			this.btnBacklightPower.Anchor = ((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) | System.Windows.Forms.AnchorStyles.Right);
 			this.btnBacklightPower.Location = new System.Drawing.Point(3, 154);
 			this.btnBacklightPower.Name = "btnBacklightPower";
-			this.btnBacklightPower.Size = new System.Drawing.Size(234, 20);
+			this.btnBacklightPower.Size = new System.Drawing.Size(234, 22);
 			this.btnBacklightPower.TabIndex = 1;
 			this.btnBacklightPower.Text = "Aquire Full power to backlight";
 			this.btnBacklightPower.Click += new System.EventHandler(this.btnBacklightPower_Click);
@@ -247,6 +247,7 @@ namespace PDAOnGuard
 			// cmbDevice
 			// 
 			this.cmbDevice.Anchor = ((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) | System.Windows.Forms.AnchorStyles.Right);
+			this.cmbDevice.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
 			this.cmbDevice.Location = new System.Drawing.Point(96, 128);
 			this.cmbDevice.Name = "cmbDevice";
 			this.cmbDevice.Size = new System.Drawing.Size(141, 22);
@@ -262,6 +263,7 @@ namespace PDAOnGuard
 			// cmbIdelResetTimeout
 			// 
 			this.cmbIdelResetTimeout.Anchor = ((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) | System.Windows.Forms.AnchorStyles.Right);
+			this.cmbIdelResetTimeout.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
 			this.cmbIdelResetTimeout.Location = new System.Drawing.Point(96, 33);
 			this.cmbIdelResetTimeout.Name = "cmbIdelResetTimeout";
 			this.cmbIdelResetTimeout.Size = new System.Drawing.Size(141, 22);
@@ -270,6 +272,7 @@ namespace PDAOnGuard
 			// cmbPowerState
 			// 
 			this.cmbPowerState.Anchor = ((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) | System.Windows.Forms.AnchorStyles.Right);
+			this.cmbPowerState.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
 			this.cmbPowerState.Location = new System.Drawing.Point(96, 102);
 			this.cmbPowerState.Name = "cmbPowerState";
 			this.cmbPowerState.Size = new System.Drawing.Size(141, 22);
