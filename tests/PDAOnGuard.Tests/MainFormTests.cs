@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -11,6 +12,7 @@ namespace PDAOnGuard.Tests
 	{
 		[DllImport("libc")] private static extern int dup(int fd);
 		[DllImport("libc")] private static extern int dup2(int fd, int fd2);
+		[DllImport("libc")] private static extern int close(int fd);
 
 		// Runs the action with the process's stdout sent to a file, so that the CoreDll stand-in's lines can be read.
 		private static string DeviceLines(Action action)
@@ -27,9 +29,12 @@ namespace PDAOnGuard.Tests
 				finally
 				{
 					dup2(saved, 1);
+					close(saved);
 				}
 			}
-			return File.ReadAllText(path);
+			string lines = File.ReadAllText(path);
+			File.Delete(path);
+			return lines;
 		}
 
 		private static MainForm ShownForm()
@@ -85,10 +90,11 @@ namespace PDAOnGuard.Tests
 				states.SelectedIndex = 2; // Standby
 				states.Text = "Stand"; // typing into the list must not lose the choice
 				string held = DeviceLines(button.PerformClick);
-				Assert.Matches(@"^CoreDll: SetPowerRequirement\(device=COM1:, state=D2\) -> handle (\d+)\n$", held);
+				Match request = Regex.Match(held, @"^CoreDll: SetPowerRequirement\(device=COM1:, state=D2\) -> handle (\d+)\n$");
+				Assert.True(request.Success, held);
 				Assert.Equal("Restore device power", button.Text);
 				string released = DeviceLines(button.PerformClick);
-				Assert.Equal("CoreDll: ReleasePowerRequirement(handle " + held.Split(' ')[5].Trim() + ")\n", released);
+				Assert.Equal("CoreDll: ReleasePowerRequirement(handle " + request.Groups[1].Value + ")\n", released);
 				Assert.Equal("Acquire device power", button.Text);
 			}
 		}
