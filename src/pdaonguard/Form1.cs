@@ -24,7 +24,7 @@ namespace PDAOnGuard
         private System.Data.DataTable tbl_PowerStates;
         private System.Data.DataTable tbl_ResetTimeouts;
 		private static System.Threading.Timer preventSleepTimer;
-		private IntPtr handle = new IntPtr(0);
+		private IntPtr handle = IntPtr.Zero;
 		
 		[DllImport("CoreDll.dll")]
 		private static extern void SystemIdleTimerReset();
@@ -65,10 +65,10 @@ namespace PDAOnGuard
 
 		private void ReleasePowerRequirement() 
 		{
-			if(handle.ToInt32() != 0) 
+			if(handle != IntPtr.Zero) 
 			{
 				ReleasePowerRequirement(handle);
-				handle = new IntPtr(0); // reset it
+				handle = IntPtr.Zero; // reset it
 			}
 		} 
 
@@ -165,7 +165,7 @@ namespace PDAOnGuard
 
 		private void btnBacklightPower_Click(object sender, System.EventArgs e)
 		{
-			if (handle.ToInt32() == 0) 
+			if (handle == IntPtr.Zero) 
 			{
 				this.btnBacklightPower.Enabled = false;
 				ChangePowerRequirement();
