@@ -19,7 +19,7 @@ namespace PDAOnGuard
         private System.Windows.Forms.ComboBox cmbIdelResetTimeout;
         private System.Windows.Forms.ComboBox cmbPowerState;
         private System.Windows.Forms.Label lblPowerState;
-        private System.Windows.Forms.Label label1;
+        private System.Windows.Forms.Label lblDevice;
         private System.Data.DataTable tbl_Devices;
         private System.Data.DataTable tbl_PowerStates;
         private System.Data.DataTable tbl_ResetTimeouts;
@@ -212,7 +212,7 @@ namespace PDAOnGuard
 			this.cmbIdelResetTimeout = new System.Windows.Forms.ComboBox();
 			this.cmbPowerState = new System.Windows.Forms.ComboBox();
 			this.lblPowerState = new System.Windows.Forms.Label();
-			this.label1 = new System.Windows.Forms.Label();
+			this.lblDevice = new System.Windows.Forms.Label();
 			this.SuspendLayout();
 			// 
 			// mainMenu1
@@ -285,12 +285,12 @@ namespace PDAOnGuard
 			this.lblPowerState.Size = new System.Drawing.Size(87, 16);
 			this.lblPowerState.Text = "Power state";
 			// 
-			// label1
+			// lblDevice
 			// 
-			this.label1.Location = new System.Drawing.Point(3, 131);
-			this.label1.Name = "label1";
-			this.label1.Size = new System.Drawing.Size(87, 16);
-			this.label1.Text = "Device";
+			this.lblDevice.Location = new System.Drawing.Point(3, 131);
+			this.lblDevice.Name = "lblDevice";
+			this.lblDevice.Size = new System.Drawing.Size(87, 16);
+			this.lblDevice.Text = "Device";
 			// 
 			// MainForm
 			// 
@@ -298,7 +298,7 @@ namespace PDAOnGuard
 			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi;
 			this.AutoScroll = true;
 			this.ClientSize = new System.Drawing.Size(240, 268);
-			this.Controls.Add(this.label1);
+			this.Controls.Add(this.lblDevice);
 			this.Controls.Add(this.lblPowerState);
 			this.Controls.Add(this.cmbPowerState);
 			this.Controls.Add(this.cmbIdelResetTimeout);
