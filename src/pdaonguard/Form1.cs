@@ -12,7 +12,7 @@ namespace PDAOnGuard
 		private System.ComponentModel.IContainer components;
 		private System.Windows.Forms.MainMenu mainMenu1;
 		private System.Windows.Forms.Button btnPDAService;
-		private System.Windows.Forms.MenuItem menuItem1;
+		private System.Windows.Forms.MenuItem menuItemExit;
 		private System.Windows.Forms.Button btnBacklightPower;
 		private System.Windows.Forms.ComboBox cmbDevice;
         private System.Windows.Forms.Label lblResetTimeout;
@@ -139,7 +139,7 @@ namespace PDAOnGuard
 		}
 
 
-		private void menuItem1_Click(object sender, System.EventArgs e)
+		private void menuItemExit_Click(object sender, System.EventArgs e)
 		{
 			Application.Exit();
 		}
@@ -204,7 +204,7 @@ namespace PDAOnGuard
 		private void InitializeComponent()
 		{
 			this.mainMenu1 = new System.Windows.Forms.MainMenu();
-			this.menuItem1 = new System.Windows.Forms.MenuItem();
+			this.menuItemExit = new System.Windows.Forms.MenuItem();
 			this.btnPDAService = new System.Windows.Forms.Button();
 			this.btnBacklightPower = new System.Windows.Forms.Button();
 			this.cmbDevice = new System.Windows.Forms.ComboBox();
@@ -217,12 +217,12 @@ namespace PDAOnGuard
 			// 
 			// mainMenu1
 			// 
-			this.mainMenu1.MenuItems.Add(this.menuItem1);
+			this.mainMenu1.MenuItems.Add(this.menuItemExit);
 			// 
-			// menuItem1
+			// menuItemExit
 			// 
-			this.menuItem1.Text = "Exit";
-			this.menuItem1.Click += new System.EventHandler(this.menuItem1_Click);
+			this.menuItemExit.Text = "Exit";
+			this.menuItemExit.Click += new System.EventHandler(this.menuItemExit_Click);
 			// 
 			// btnPDAService
 			// 
