@@ -125,7 +125,7 @@ namespace PDAOnGuard
 			this.cmbIdelResetTimeout.DisplayMember = "IdleTime";
 			this.cmbIdelResetTimeout.ValueMember = "ValueInMs";
 
-			this.btnBacklightPower.Text = Resources.STR_TXT_AquireDevicePower;
+			this.btnBacklightPower.Text = Resources.STR_TXT_AcquireDevicePower;
 			this.btnPDAService.Text = Resources.STR_TXT_EnableIdleReset;
 		}
 
@@ -149,7 +149,7 @@ namespace PDAOnGuard
 			if (preventSleepTimer == null) 
 			{
 				this.btnPDAService.Enabled = false;
-				this.btnPDAService.Text = Resources.STR_TXT_DisableIdleRest;
+				this.btnPDAService.Text = Resources.STR_TXT_DisableIdleReset;
 				preventSleepTimer = new System.Threading.Timer(new TimerCallback(PokeDeviceToKeepAwake), null, 0, (int) cmbIdelResetTimeout.SelectedValue); 
 				this.btnPDAService.Enabled = true;
 			} 
@@ -176,7 +176,7 @@ namespace PDAOnGuard
 			{
 				this.btnBacklightPower.Enabled = false;
 				this.ReleasePowerRequirement();
-				this.btnBacklightPower.Text = Resources.STR_TXT_AquireDevicePower;
+				this.btnBacklightPower.Text = Resources.STR_TXT_AcquireDevicePower;
 				this.btnBacklightPower.Enabled = true;
 			}
 		}
